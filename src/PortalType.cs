@@ -1,0 +1,8 @@
+namespace Assets.Scripts.Terrain
+{
+    public enum PortalType
+    {
+        Entrance,
+        Exit
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace UnityFramework.Audio
+{
+    public interface IAudioListener
+    {
+        void SetTarget(GameObject target);
+    }
+}

@@ -1,0 +1,7 @@
+namespace UnityFramework.GameObj.Actors
+{
+    public interface IHealth
+    {
+        void ResetBehaviour();
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace UnityFramework.Rendering
+{
+    public interface ICamera
+    {
+        void SetTarget(GameObject target);
+    }
+}

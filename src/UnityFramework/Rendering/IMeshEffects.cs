@@ -1,0 +1,7 @@
+namespace UnityFramework.Rendering
+{
+    public interface IMeshEffects
+    {
+        void ResetBehaviour();
+    }
+}

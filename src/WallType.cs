@@ -1,0 +1,16 @@
+namespace Assets.Scripts.Terrain
+{
+    public enum WallType
+    {
+        Straight,
+        StraightLamp,
+        StraightDbl,
+        Corner,
+        CornerLamp,
+        CornerDbl,
+        InsideCorner,
+        InsideCornerDbl,
+        Enclosed,
+        CrossJunction
+    }
+}
