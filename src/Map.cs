@@ -138,7 +138,8 @@ namespace Assets.Scripts.Terrain
         /// <summary>
         /// Turns the first straight wall facing rotation 0 into a portal, scanning x then z upward.
         /// On the starting level no entrance portal is recorded; the portal cell only marks the
-        /// spawn, one unit back in -z from the wall centre. Does nothing if no such wall exists.
+        /// spawn, one unit in +z from the wall centre, on the floor it faces. Does nothing if no
+        /// such wall exists.
         /// </summary>
         private void AddPortalEntrance(float seed, float previousSeed, bool hasLocalPortals)
         {
@@ -170,7 +171,7 @@ namespace Assets.Scripts.Terrain
                         }
                         else
                         {
-                            spawnPostion = GetWorldPostionFromCell(cells[x, z]) - new Vector3(0, 0, 1);
+                            spawnPostion = GetWorldPostionFromCell(cells[x, z]) + new Vector3(0, 0, 1);
                             cells[x, z].SetType(CellType.Portal);
                         }
 
@@ -1087,7 +1088,7 @@ namespace Assets.Scripts.Terrain
 
         /// <summary>
         /// Each floor cell has a 1/60 chance of an enemy if it is far from portals, chests, actors
-        /// including other enemies, and tombs. The check for objects reads cells, not objectCells.
+        /// including other enemies, and tombs.
         /// </summary>
         public void SpawnEnemies(GameObject parent, GameObject enemyPrefab)
         {
@@ -1106,7 +1107,7 @@ namespace Assets.Scripts.Terrain
                     case CellType.Floor:
                         if (Random.Range(0, 60) == 1 &&
                             !IsCellWithinRadiusOfCellType(cells, cell, CellType.Portal, 12) &&
-                            !IsCellWithinRadiusOfCellType(cells, cell, CellType.Object, 4) &&
+                            !IsCellWithinRadiusOfCellType(objectCells, cell, CellType.Object, 4) &&
                             !IsCellWithinRadiusOfCellType(objectCells, cell, CellType.Actor, 3) &&
                             !IsCellWithinRadiusOfCellType(objectCells, cell, CellType.Mausoleum, 8))
                         {

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Assets.Scripts.Terrain;
 using Example;
@@ -18,7 +19,13 @@ namespace Tests
         public void StartBuildsTheFirstLevel()
         {
             var map = Level.Start().Map;
+            var player = map.player.transform.position;
+            var entrance = map.GetWorldPostionFromCell(map.GetCellWithRotationOffset(map.GetCellFromWorldPosition(player), 180));
 
+            Assert.Contains(Level.Children(map.mesh), piece => piece.name == "wallPortalBlocked(Clone)" && piece.transform.position.Equals(entrance));
+            var floor = Level.Children(map.mesh).Single(piece => piece.name == "CombinedMesh").GetComponent<MeshFilter>().mesh;
+            Assert.Contains(floor.triangles.Select(index => floor.vertices[index]).Chunk(3), triangle =>
+                Math.Abs((triangle.Sum(vertex => vertex.x) / 3) - player.x) < 0.5 && Math.Abs((triangle.Sum(vertex => vertex.z) / 3) - player.z) < 0.5);
             Assert.NotEmpty(Level.CellsOfType(map, CellType.Floor));
             Assert.NotEmpty(Level.CellsOfType(map, CellType.Wall));
             Assert.Equal(2, Level.CellsOfType(map, CellType.Portal).Count);
@@ -93,11 +100,13 @@ namespace Tests
             var generator = Level.Start();
             var map = generator.Map;
             var enemies = Level.CellsOf(map, map.enemies);
+            var chests = Level.CellsOf(map, map.chests);
             var spawn = map.GetCellFromWorldPosition(map.player.transform.position);
 
             Assert.All(enemies, enemy => Assert.Equal(CellType.Floor, enemy.Type));
             Assert.All(enemies, enemy => Assert.True(Level.DistanceSquared(enemy, spawn) > 9));
             Assert.All(enemies, enemy => Assert.All(Level.CellsOfType(map, CellType.Portal), portal => Assert.True(Level.DistanceSquared(enemy, portal) > 144)));
+            Assert.All(enemies, enemy => Assert.All(chests, chest => Assert.True(Level.DistanceSquared(enemy, chest) > 16)));
             Assert.All(enemies, enemy => Assert.All(Level.CellsOf(map, map.mausoleums), tomb => Assert.True(Level.DistanceSquared(enemy, tomb) > 64)));
 
             map.player.transform.position = map.enemies.transform.Cast<Transform>().First().position;
