@@ -1,7 +1,5 @@
 using System.Linq;
 using Assets.Scripts.Terrain;
-using Example;
-using UnityEngine;
 using Xunit;
 
 namespace Tests

@@ -30,7 +30,8 @@ namespace UnityEngine
         /// </summary>
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            var copy = Copy(original, position, rotation, rotation * Quaternion.Inverse(original.transform.rotation), original.transform.position);
+            var turn = rotation * Quaternion.Inverse(original.transform.rotation);
+            var copy = Copy(original, position, rotation, turn, position - (turn * original.transform.position));
 
             foreach (var component in copy.GetComponentsInChildren<Component>(true))
             {
@@ -72,7 +73,11 @@ namespace UnityEngine
 
         private static Object Alive(Object obj) => obj is null || obj.destroyed ? null : obj;
 
-        private static GameObject Copy(GameObject original, Vector3 position, Quaternion rotation, Quaternion turn, Vector3 origin)
+        /// <summary>
+        /// Copies original to position and rotation, and each object below it to offset plus its
+        /// own position turned by turn.
+        /// </summary>
+        private static GameObject Copy(GameObject original, Vector3 position, Quaternion rotation, Quaternion turn, Vector3 offset)
         {
             var copy = new GameObject(original.name + "(Clone)") { layer = original.layer, isStatic = original.isStatic };
             copy.SetActive(original.activeSelf);
@@ -89,8 +94,7 @@ namespace UnityEngine
 
             foreach (Transform child in original.transform)
             {
-                var childPosition = position + (turn * (child.position - origin));
-                Copy(child.gameObject, childPosition, turn * child.rotation, turn, origin).transform.SetParent(copy.transform);
+                Copy(child.gameObject, offset + (turn * child.position), turn * child.rotation, turn, offset).transform.SetParent(copy.transform);
             }
 
             return copy;
