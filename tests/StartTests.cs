@@ -21,15 +21,14 @@ namespace Tests
             var map = Level.Start().Map;
             var player = map.player.transform.position;
             var entrance = map.GetWorldPostionFromCell(map.GetCellWithRotationOffset(map.GetCellFromWorldPosition(player), 180));
+            var floor = Level.Children(map.mesh).Single(piece => piece.name == "CombinedMesh").GetComponent<MeshFilter>().mesh;
 
             Assert.Contains(Level.Children(map.mesh), piece => piece.name == "wallPortalBlocked(Clone)" && piece.transform.position.Equals(entrance));
-            var floor = Level.Children(map.mesh).Single(piece => piece.name == "CombinedMesh").GetComponent<MeshFilter>().mesh;
             Assert.Contains(floor.triangles.Select(index => floor.vertices[index]).Chunk(3), triangle =>
                 Math.Abs((triangle.Sum(vertex => vertex.x) / 3) - player.x) < 0.5 && Math.Abs((triangle.Sum(vertex => vertex.z) / 3) - player.z) < 0.5);
             Assert.NotEmpty(Level.CellsOfType(map, CellType.Floor));
             Assert.NotEmpty(Level.CellsOfType(map, CellType.Wall));
             Assert.Equal(2, Level.CellsOfType(map, CellType.Portal).Count);
-            Assert.True(Level.Triangles(map.mesh) > 0);
             Assert.True(Level.Triangles(map.miniMapMesh) > 0);
             Assert.Single(Level.Children(map.players));
             Assert.NotEmpty(Level.Children(map.chests));
