@@ -32,6 +32,7 @@ namespace UnityEngine
         {
             var turn = rotation * Quaternion.Inverse(original.transform.rotation);
             var copy = Copy(original, position, rotation, turn, position - (turn * original.transform.position));
+            copy.name += "(Clone)";
 
             foreach (var component in copy.GetComponentsInChildren<Component>(true))
             {
@@ -79,7 +80,7 @@ namespace UnityEngine
         /// </summary>
         private static GameObject Copy(GameObject original, Vector3 position, Quaternion rotation, Quaternion turn, Vector3 offset)
         {
-            var copy = new GameObject(original.name + "(Clone)") { layer = original.layer, isStatic = original.isStatic };
+            var copy = new GameObject(original.name) { layer = original.layer, isStatic = original.isStatic };
             copy.SetActive(original.activeSelf);
             copy.transform.position = position;
             copy.transform.rotation = rotation;
