@@ -89,6 +89,23 @@ namespace Tests
         }
 
         /// <summary>
+        /// Asserts that each of cells lies more than the root of moreThanSquared from each of
+        /// others; when others is cells itself, from each other one.
+        /// </summary>
+        public static void AssertApart(List<Cell> cells, List<Cell> others, int moreThanSquared)
+        {
+            for (var i = 0; i < cells.Count; i++)
+            {
+                for (var j = 0; j < others.Count; j++)
+                {
+                    Assert.True(
+                        (cells == others && i == j) || DistanceSquared(cells[i], others[j]) > moreThanSquared,
+                        $"({cells[i].X}, {cells[i].Z}) and ({others[j].X}, {others[j].Z}) lie within {moreThanSquared} squared");
+                }
+            }
+        }
+
+        /// <summary>
         /// Sizes of the 4-connected regions of a type, found on a copy of the cells.
         /// </summary>
         public static List<int> Regions(Map map, CellType type)

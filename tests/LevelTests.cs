@@ -55,7 +55,7 @@ namespace Tests
             var lamps = Level.Walls(map).Where(wall => wall.Value.Type == WallType.StraightLamp || wall.Value.Type == WallType.CornerLamp).Select(wall => wall.Key).ToList();
 
             Assert.NotEmpty(lamps);
-            Assert.All(lamps, lamp => Assert.All(lamps.Where(other => !other.Equals(lamp)), other => Assert.True(Level.DistanceSquared(lamp, other) > 100)));
+            Level.AssertApart(lamps, lamps, 100);
         }
 
         [Fact]
@@ -77,8 +77,8 @@ namespace Tests
 
             Assert.NotEmpty(chests);
             Assert.All(chests, chest => Assert.True(chest.Type == CellType.Floor || walls[chest].Type == WallType.Corner));
-            Assert.All(chests, chest => Assert.All(chests.Where(other => !other.Equals(chest)), other => Assert.True(Level.DistanceSquared(chest, other) > 841)));
-            Assert.All(chests, chest => Assert.All(Level.CellsOfType(map, CellType.Portal), portal => Assert.True(Level.DistanceSquared(chest, portal) > 9)));
+            Level.AssertApart(chests, chests, 841);
+            Level.AssertApart(chests, Level.CellsOfType(map, CellType.Portal), 9);
         }
     }
 }

@@ -139,7 +139,7 @@ namespace Tests
 
             Assert.NotEmpty(tombs);
             Assert.All(tombs, tomb => Assert.DoesNotContain(map.Cells.Cast<Cell>(), cell => Level.DistanceSquared(cell, tomb) <= 64 && cell.Type != CellType.Floor));
-            Assert.All(tombs, tomb => Assert.All(tombs.Where(other => !other.Equals(tomb)), other => Assert.True(Level.DistanceSquared(tomb, other) > 400)));
+            Level.AssertApart(tombs, tombs, 400);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts.Terrain;
 using Example;
@@ -103,10 +104,10 @@ namespace Tests
             var spawn = map.GetCellFromWorldPosition(map.player.transform.position);
 
             Assert.All(enemies, enemy => Assert.Equal(CellType.Floor, enemy.Type));
-            Assert.All(enemies, enemy => Assert.True(Level.DistanceSquared(enemy, spawn) > 9));
-            Assert.All(enemies, enemy => Assert.All(Level.CellsOfType(map, CellType.Portal), portal => Assert.True(Level.DistanceSquared(enemy, portal) > 144)));
-            Assert.All(enemies, enemy => Assert.All(chests, chest => Assert.True(Level.DistanceSquared(enemy, chest) > 16)));
-            Assert.All(enemies, enemy => Assert.All(Level.CellsOf(map, map.mausoleums), tomb => Assert.True(Level.DistanceSquared(enemy, tomb) > 64)));
+            Level.AssertApart(enemies, new List<Cell> { spawn }, 9);
+            Level.AssertApart(enemies, Level.CellsOfType(map, CellType.Portal), 144);
+            Level.AssertApart(enemies, chests, 16);
+            Level.AssertApart(enemies, Level.CellsOf(map, map.mausoleums), 64);
 
             map.player.transform.position = map.enemies.transform.Cast<Transform>().First().position;
             map.DestroyEnemiesWithinRange(1);
