@@ -407,9 +407,9 @@ namespace Assets.Scripts.Terrain
                 }
             }
 
-            // A corner with floor diagonally behind it has floor on both faces, so it becomes a
-            // double-sided corner at the same rotation. The snapshot cell works as the key because
-            // the walls dictionary matches cells by equality.
+            // A corner or inside corner with floor diagonally behind it has floor on both faces, so
+            // it becomes the double-sided piece of its kind at the same rotation. The snapshot cell
+            // works as the key because the walls dictionary matches cells by equality.
             clonedCells = GetClonedCells();
 
             for (var x = 0; x < width; x++)
@@ -430,7 +430,7 @@ namespace Assets.Scripts.Terrain
                                         AddWall(clonedCells[x, z], WallType.CornerDbl, wall.Rotation);
                                         break;
                                     case WallType.InsideCorner:
-                                        AddWall(clonedCells[x, z], WallType.CornerDbl, wall.Rotation);
+                                        AddWall(clonedCells[x, z], WallType.InsideCornerDbl, wall.Rotation);
                                         break;
                                 }
                             }
