@@ -1062,8 +1062,9 @@ namespace Assets.Scripts.Terrain
             // Marks the spawn cell as an actor in objectCells, so enemies keep a radius of at
             // least 3 from it. Runs before SpawnEnemies for that reason.
             var cell = GetCellFromWorldPosition(spawnPostion);
-            cell.SetType(CellType.Actor);
-            objectCells[cell.X, cell.Z] = cell;
+            var objectCell = new Cell(cell.X, cell.Z);
+            objectCell.SetType(CellType.Actor);
+            objectCells[cell.X, cell.Z] = objectCell;
 
             parent.ExecuteDown<IHealth>(handler: (receiver, bdEvent) =>
             {

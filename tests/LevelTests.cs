@@ -33,7 +33,7 @@ namespace Tests
             Assert.All(Level.CellsOfType(map, CellType.Wall), cell => Assert.True(walls.ContainsKey(cell)));
             Assert.All(
                 walls.Where(wall => wall.Value.Type == WallType.Straight),
-                wall => Assert.Contains(map.GetCell(map.GetCellWithRotationOffset(wall.Key, wall.Value.Rotation)).Type, new[] { CellType.Floor, CellType.Actor }));
+                wall => Assert.Equal(CellType.Floor, map.GetCell(map.GetCellWithRotationOffset(wall.Key, wall.Value.Rotation)).Type));
         }
 
         [Fact]

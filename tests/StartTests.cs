@@ -24,6 +24,7 @@ namespace Tests
             var entrance = map.GetWorldPostionFromCell(map.GetCellWithRotationOffset(map.GetCellFromWorldPosition(player), 180));
             var floor = Level.Children(map.mesh).Single(piece => piece.name == "CombinedMesh").GetComponent<MeshFilter>().mesh;
 
+            Assert.Equal(CellType.Floor, map.GetCellFromWorldPosition(player).Type);
             Assert.Contains(Level.Children(map.mesh), piece => piece.name == "wallPortalBlocked(Clone)" && piece.transform.position.Equals(entrance));
             Assert.Contains(floor.triangles.Select(index => floor.vertices[index]).Chunk(3), triangle =>
                 Math.Abs((triangle.Sum(vertex => vertex.x) / 3) - player.x) < 0.5 && Math.Abs((triangle.Sum(vertex => vertex.z) / 3) - player.z) < 0.5);
