@@ -1066,22 +1066,22 @@ namespace Assets.Scripts.Terrain
             objectCell.SetType(CellType.Actor);
             objectCells[cell.X, cell.Z] = objectCell;
 
-            parent.ExecuteDown<IHealth>(handler: (receiver, bdEvent) =>
+            parent.ExecuteDown<IHealth>(handler: (receiver, eventData) =>
             {
                 receiver.ResetBehaviour();
             });
 
-            parent.ExecuteDown<IMeshEffects>(handler: (receiver, bdEvent) =>
+            parent.ExecuteDown<IMeshEffects>(handler: (receiver, eventData) =>
             {
                 receiver.ResetBehaviour();
             });
 
-            parent.ExecuteUp<ICamera>(handler: (receiver, bdEvent) =>
+            parent.ExecuteUp<ICamera>(handler: (receiver, eventData) =>
             {
                 receiver.SetTarget(player);
             });
 
-            parent.ExecuteUp<IAudioListener>(handler: (receiver, bdEvent) =>
+            parent.ExecuteUp<IAudioListener>(handler: (receiver, eventData) =>
             {
                 receiver.SetTarget(player);
             });
