@@ -522,9 +522,7 @@ namespace Assets.Scripts.Terrain
 
         public Cell GetCell(Cell currentCell)
         {
-            var cell = cells[currentCell.X, currentCell.Z];
-
-            return cell;
+            return cells[currentCell.X, currentCell.Z];
         }
 
         /// <summary>
@@ -534,10 +532,7 @@ namespace Assets.Scripts.Terrain
         /// </summary>
         public Cell GetCellFromWorldPosition(Vector3 position)
         {
-            var cell = new Cell((int)((width * 0.5) + position.x), (int)((width * 0.5) + position.z));
-            cell = cells[cell.X, cell.Z];
-
-            return cell;
+            return cells[(int)((width * 0.5) + position.x), (int)((width * 0.5) + position.z)];
         }
 
         /// <summary>
@@ -546,10 +541,8 @@ namespace Assets.Scripts.Terrain
         /// </summary>
         public Vector3 GetWorldPostionFromCell(Cell cell)
         {
-            var worldPosition = new Vector3(
+            return new Vector3(
                 (-this.width * 0.5f) + cell.X + 0.5f, 0, (-this.width * 0.5f) + cell.Z + 0.5f);
-
-            return worldPosition;
         }
 
         /// <summary>
@@ -1433,9 +1426,7 @@ namespace Assets.Scripts.Terrain
                     {
                         if (cell.X + x >= 0 && cell.X + x < Width && cell.Z + z >= 0 && cell.Z + z < Width)
                         {
-                            var nCell = new Cell(cells[cell.X + x, cell.Z + z].Type, cell.X + x, cell.Z + z);
-
-                            if (nCell.Type != cellType)
+                            if (cells[cell.X + x, cell.Z + z].Type != cellType)
                             {
                                 return false;
                             }
