@@ -835,7 +835,7 @@ namespace Assets.Scripts.Terrain
                         }
                         else
                         {
-                            portalGameObject = UnityEngine.Object.Instantiate(tiles.wallPortalBlocked, position, Quaternion.Euler(0, 0, 0));
+                            portalGameObject = UnityEngine.Object.Instantiate(tiles.wallPortalBlocked, position, Quaternion.identity);
                             portalGameObject.transform.SetParent(mesh.transform);
                         }
                         break;
@@ -992,9 +992,8 @@ namespace Assets.Scripts.Terrain
                                     {
                                         if (lastPortal.PortalType == PortalType.Exit)
                                         {
-                                            // Subtracting -1 moves the spawn +z, in front of an
-                                            // entrance facing 0.
-                                            spawnPostion = position - new Vector3(0, 0, -1);
+                                            // Offset toward +z, in front of an entrance facing 0.
+                                            spawnPostion = position + new Vector3(0, 0, 1);
                                         }
                                     }
 
